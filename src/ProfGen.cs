@@ -567,7 +567,10 @@ namespace zalnoLin
         List<string> astrProfiles = new List<string>();
         astrProfiles.AddRange(regProfiles.GetSubKeyNames());
         // The agent profile is always offered, even before it exists, so it can be created.
-        if (!astrProfiles.Contains(IA_PROFILE)) astrProfiles.Add(IA_PROFILE);
+        // Key names are case-insensitive, and Mono's registry returns them in lower case, so the
+        // agent profile is found whatever its case and listed once, under its own name.
+        int iAgent = astrProfiles.FindIndex(p => p.Equals(IA_PROFILE, StringComparison.OrdinalIgnoreCase));
+        if (iAgent < 0) astrProfiles.Add(IA_PROFILE); else astrProfiles[iAgent] = IA_PROFILE;
 
         string[] astr2 = new string[astrProfiles.Count];
         astrProfiles.CopyTo(astr2);
