@@ -132,7 +132,6 @@ namespace ProfMan
       string uid = serviceName.Equals("MSEMS") ? ProfSect.EMS_UID : Guid.NewGuid().ToString("N");
       ProfSect section = new ProfSect(_path + @"\" + uid);
       section.Write(ProfSect.PR_SERVICE_NAME, serviceName);
-      section.Write(ProfSect.PR_DISPLAY_NAME, displayName);
       return new Service(section.Path);
     }
 
@@ -276,7 +275,6 @@ namespace ProfMan
   {
     internal const string EMS_UID = "13dbb0c8aa05101a9bb000aa002fc45a";
     internal const int PR_SERVICE_NAME = 0x3D09001E;
-    internal const int PR_DISPLAY_NAME = 0x3001001E;
     internal const int PR_PROFILE_UNRESOLVED_NAME = 0x6607001E;
     internal const int PR_PROFILE_UNRESOLVED_SERVER = 0x6608001E;
     internal const int PR_PROFILE_MAILBOX = 0x660B001F;
