@@ -242,6 +242,7 @@ namespace zalnoLin
         RegistryKey regIntern = Registry.LocalMachine.OpenSubKey(REG_INTERNET, true);
         regIntern.SetValue("ExProfile", sel);
         WriteTrace(string.Format("Set 'ExProfile'='{0}' under {1}", sel, regIntern.Name));
+        regIntern.Close();
       }
       catch (Exception exptn)
       {
@@ -316,9 +317,11 @@ namespace zalnoLin
         string Filter = string.Format("(legacyExchangeDN={0})", EscapeLdapFilter(cn));
         string[] PropList = { "mail" };
 
-        DirectorySearcher searcher = new DirectorySearcher(Filter, PropList);
-        SearchResult found = searcher.FindOne();
-        return GetPropValue(found, "mail");
+        using (DirectorySearcher searcher = new DirectorySearcher(Filter, PropList))
+        {
+          SearchResult found = searcher.FindOne();
+          return GetPropValue(found, "mail");
+        }
       }
       catch (Exception exptn)
       {
@@ -548,9 +551,13 @@ namespace zalnoLin
     {
       FontStyle fs = resolved ? FontStyle.Underline : FontStyle.Regular;
       Font font = new Font(this.Font, fs);
+      Font oldAlias = txtAlias.Font;
+      Font oldServer = txtExServer.Font;
 
       txtAlias.Font = font;
       txtExServer.Font = font;
+      oldAlias.Dispose();
+      oldServer.Dispose();
     }
 
     private void LoadProfiles()
@@ -560,12 +567,16 @@ namespace zalnoLin
       try
       {
         const string REG_INTERNET = @"Software\Microsoft\Windows NT\CurrentVersion\Windows Messaging Subsystem\Profiles";
-        // If the Profiles key is absent, OpenSubKey returns null and the list stays empty apart
-        // from the logged error.
+        // If the Profiles key is absent, OpenSubKey returns null and only the agent profile is
+        // listed.
         RegistryKey regProfiles = Registry.CurrentUser.OpenSubKey(REG_INTERNET);
 
         List<string> astrProfiles = new List<string>();
-        astrProfiles.AddRange(regProfiles.GetSubKeyNames());
+        if (regProfiles != null)
+        {
+          astrProfiles.AddRange(regProfiles.GetSubKeyNames());
+          regProfiles.Close();
+        }
         // The agent profile is always offered, even before it exists, so it can be created.
         // Key names are case-insensitive, and Mono's registry returns them in lower case, so the
         // agent profile is found whatever its case and listed once, under its own name.
@@ -737,6 +748,7 @@ namespace zalnoLin
       {
         RegistryKey regProfile = Registry.CurrentUser.OpenSubKey(string.Format(REG_PROFILE, profile), true);
         regProfile.SetValue(name, value, kind);
+        regProfile.Close();
       }
       catch (Exception exptn)
       {
@@ -789,6 +801,7 @@ namespace zalnoLin
             regProfile.SetValue("00036604", new byte[] { 0, 0x80, 0, 0 }, RegistryValueKind.Binary);
           }
         }
+        regProfile.Close();
       }
       catch (Exception exptn)
       {
@@ -800,10 +813,15 @@ namespace zalnoLin
     {
       const string IDENTITY_UID = "13dbb0c8aa05101a9bb000aa002fc45a";
       const string REG_PROFILE = @"Software\Microsoft\Windows NT\CurrentVersion\Windows Messaging Subsystem\Profiles\{0}\" + IDENTITY_UID;
+      ProfMan.Profiles oProfiles = null;
+      ProfMan.Profile oProfile = null;
+      ProfMan.Services services = null;
+      ProfMan.Service msems = null;
+      ProfMan.Provider exch = null;
 
       try
       {
-        ProfMan.Profiles oProfiles = ProfManLoader.new_Profiles();
+        oProfiles = ProfManLoader.new_Profiles();
         if (oProfiles == null)
         {
           WriteTrace(@"Unable to instatiate Profiles object");
@@ -813,7 +831,7 @@ namespace zalnoLin
           return;
         }
 
-        ProfMan.Profile oProfile = oProfiles[profName];
+        oProfile = oProfiles[profName];
         if (oProfile == null)
         {
           WriteTrace(string.Format("failed to load Profile object for '{0}'", profName));
@@ -823,9 +841,7 @@ namespace zalnoLin
           return;
         }
 
-        ProfMan.Services services = oProfile.Services;
-        ProfMan.Service msems = null;
-        ProfMan.Provider exch = null;
+        services = oProfile.Services;
 
         for (int i = 1; i < services.Count + 1; i++)
         {
@@ -944,6 +960,7 @@ namespace zalnoLin
         {
           chkNoPF.Checked = false;
         }
+        regProfile.Close();
 
         btnConfigure.Enabled = true;
         btnTest.Enabled = true;
@@ -951,6 +968,14 @@ namespace zalnoLin
       catch (Exception exptn)
       {
         WriteTrace(string.Format("Error getting props for {0}: {1}", profName, exptn.Message));
+      }
+      finally
+      {
+        if (exch != null) Marshal.FinalReleaseComObject(exch);
+        if (msems != null) Marshal.FinalReleaseComObject(msems);
+        if (services != null) Marshal.FinalReleaseComObject(services);
+        if (oProfile != null) Marshal.FinalReleaseComObject(oProfile);
+        if (oProfiles != null) Marshal.FinalReleaseComObject(oProfiles);
       }
     }
 

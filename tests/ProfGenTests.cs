@@ -61,7 +61,7 @@ namespace zalnoLin.Tests
 
     private void Open(params string[] profiles)
     {
-      // Without the Profiles key, nothing is listed or selected.
+      // A machine where MAPI has run holds the Profiles key.
       Registry.CurrentUser.CreateSubKey(PROFILES).Close();
       foreach (string name in profiles) Registry.CurrentUser.CreateSubKey(PROFILES + @"\" + name).Close();
       _form = new ProfGen();
