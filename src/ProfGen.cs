@@ -399,15 +399,15 @@ namespace zalnoLin
               {
                 _ignoreChange = true;
                 _email = GetPropValue(found, "mail");
-                string value1 = GetPropValue(found, "msExchHomeServerName");
+                string homeServer = GetPropValue(found, "msExchHomeServerName");
                 WriteTrace(string.Format("AD lookup found match on '{0}'", value));
 
                 txtAlias.Text = _email;
                 // The server field and the resolved marker are set only when the home server
                 // attribute is present; otherwise just the address is filled in.
-                if (!string.IsNullOrEmpty(value1))
+                if (!string.IsNullOrEmpty(homeServer))
                 {
-                  _serverName = GetExServerName(value1);
+                  _serverName = GetExServerName(homeServer);
                   txtExServer.Text = _serverName;
                   SetResolved(true);
                 }
@@ -566,10 +566,10 @@ namespace zalnoLin
 
       try
       {
-        const string REG_INTERNET = @"Software\Microsoft\Windows NT\CurrentVersion\Windows Messaging Subsystem\Profiles";
+        const string REG_PROFILES = @"Software\Microsoft\Windows NT\CurrentVersion\Windows Messaging Subsystem\Profiles";
         // If the Profiles key is absent, OpenSubKey returns null and only the agent profile is
         // listed.
-        RegistryKey regProfiles = Registry.CurrentUser.OpenSubKey(REG_INTERNET);
+        RegistryKey regProfiles = Registry.CurrentUser.OpenSubKey(REG_PROFILES);
 
         List<string> astrProfiles = new List<string>();
         if (regProfiles != null)
