@@ -583,10 +583,7 @@ namespace zalnoLin
         int iAgent = astrProfiles.FindIndex(p => p.Equals(IA_PROFILE, StringComparison.OrdinalIgnoreCase));
         if (iAgent < 0) astrProfiles.Add(IA_PROFILE); else astrProfiles[iAgent] = IA_PROFILE;
 
-        string[] astr2 = new string[astrProfiles.Count];
-        astrProfiles.CopyTo(astr2);
-
-        cboProfile.Items.AddRange(astr2);
+        cboProfile.Items.AddRange(astrProfiles.ToArray());
 
         int iProfile = cboProfile.FindStringExact(IA_PROFILE);
         // Setting SelectedIndex raises SelectedIndexChanged, which loads the profile's settings.
@@ -658,20 +655,20 @@ namespace zalnoLin
         pb = ProfManLoader.new_PropertyBag();
         pb.Add(PR_PROFILE_UNRESOLVED_NAME,   mbx);
         pb.Add(PR_PROFILE_UNRESOLVED_SERVER, serverName);
-        pb.Add(PR_PROFILE_CONFIG_FLAGS,      (int)1);
+        pb.Add(PR_PROFILE_CONFIG_FLAGS,      1);
 
         if (exch2013)
         {
           pb.Add(PR_PROFILE_RPC_PROXY_SERVER,              cas);
-          pb.Add(PR_PROFILE_RPC_PROXY_SERVER_FLAGS,        (int)1);
-          pb.Add(PR_PROFILE_RPC_PROXY_SERVER_AUTH_PACKAGE, (int)2);
-          pb.Add(PR_PROFILE_AUTH_PACKAGE,                  (int)10);
+          pb.Add(PR_PROFILE_RPC_PROXY_SERVER_FLAGS,        1);
+          pb.Add(PR_PROFILE_RPC_PROXY_SERVER_AUTH_PACKAGE, 2);
+          pb.Add(PR_PROFILE_AUTH_PACKAGE,                  10);
           // 32772 is 0x8004, which is the 0x4 bit used in the other branch plus 0x8000.
-          pb.Add(PR_PROFILE_CONNECT_FLAGS,                 (int)32772);
+          pb.Add(PR_PROFILE_CONNECT_FLAGS,                 32772);
         }
         else
         {
-          pb.Add(PR_PROFILE_CONNECT_FLAGS,      (int)4);
+          pb.Add(PR_PROFILE_CONNECT_FLAGS,      4);
         }
 
         WriteTrace(string.Format("Configuring MSEMS service for {0} using Server: {1}, Mailbox: {2}, EncryptData: {3}, IgnoreNoPF: {4}, AllowUI: {5}",
